@@ -1,6 +1,7 @@
 // Stand-in for the host program's engine: holds the entities by Guid, raises their added, removed
 // and invalidated events, and runs queued updates and transactions in one FIFO queue on the
-// caller's thread. Changes made inside a transaction are raised as one invalidation batch at its end.
+// caller's thread. An entity's change is raised through that queue, after the work that made it;
+// changes made inside a transaction are raised as one invalidation batch at its end.
 namespace Genetec.Internal.SdkWrapper
 {
     using System;
@@ -171,7 +172,7 @@ namespace Genetec.Plugins.CommonEx.Sdk
                     transactionChanges = null;
                     if (changed.Count > 0)
                     {
-                        EntitiesInvalidated?.Invoke(this, new EntitiesEventArgs(changed));
+                        RaiseInvalidated(changed);
                     }
                 }
             });
@@ -190,12 +191,18 @@ namespace Genetec.Plugins.CommonEx.Sdk
         {
             if (transactionChanges == null)
             {
-                EntitiesInvalidated?.Invoke(this, new EntitiesEventArgs(new[] { entity }));
+                RaiseInvalidated(new[] { entity });
             }
             else if (!transactionChanges.Contains(entity))
             {
                 transactionChanges.Add(entity);
             }
+        }
+
+        private void RaiseInvalidated(IEnumerable<Entity> changed)
+        {
+            var e = new EntitiesEventArgs(changed);
+            QueueUpdate(() => EntitiesInvalidated?.Invoke(this, e));
         }
 
         private class EntitiesEventArgs : ISdkEntitiesAddedEventArgs, ISdkEntitiesRemovedEventArgs, ISdkEntitiesInvalidatedEventArgs
