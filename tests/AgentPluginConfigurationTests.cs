@@ -32,7 +32,7 @@ namespace Genetec.Plugins.Kiwi.MasterAgent.Tests
         public void ValuesAreWriteOnce()
         {
             var configuration = new AgentPluginConfiguration { OwnerGuid = Owner, Capacity = 1 };
-            var read = configuration.MaxCpuPercentage;
+            Assert.Equal(0, configuration.MaxCpuPercentage);
 
             Assert.Throws<InvalidOperationException>(() => configuration.OwnerGuid = Guid.Empty);
             Assert.Throws<InvalidOperationException>(() => configuration.Capacity = 2);
