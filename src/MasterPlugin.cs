@@ -236,14 +236,14 @@ namespace Genetec.Plugins.Kiwi.MasterAgent
             {
                 this.ThrowIfNotPluginThread();
 
-                var agentsRole = AgentRoleFinder.FindAllAgentRoles();
+                var agentRoles = AgentRoleFinder.FindAllAgentRoles();
 
                 // All claims from one start run in a single transaction; a failure is logged and
                 // rethrown by onTransactionException.
                 this.Engine.QueueTransaction(
                     () =>
                     {
-                        AgentOwnershipProvider.AcquireOwnership(Role, agentsRole, ((Genetec.Shared.Sdk.Plugin.Plugin)this).Version.ToString());
+                        AgentOwnershipProvider.AcquireOwnership(Role, agentRoles, ((Genetec.Shared.Sdk.Plugin.Plugin)this).Version.ToString());
                         this.OnOwnershipAcquiring();
                     }, onTransactionException);
             });
