@@ -116,10 +116,7 @@ namespace Genetec.Plugins.Kiwi.MasterAgent.Configurations
                 launchDebugger ?? this.LaunchDebugger,
                 ownerGuid ?? this.OwnerGuid,
                 capacity ?? this.Capacity,
-                maxCpuPercentage ?? this.MaxCpuPercentage)
-            {
-
-            };
+                maxCpuPercentage ?? this.MaxCpuPercentage);
         }
 
         public bool Equals(AgentPluginConfiguration other)
